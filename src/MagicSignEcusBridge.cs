@@ -335,10 +335,11 @@ namespace MagicSign.EcusBridge
 
             var monitor = new Thread(() =>
             {
-                // Environment.Exit(0) runs as soon as the main app exits, even while calls are in
-                // flight. IsBackground alone would not end the process, because the main thread
-                // never returns.
-                parent.WaitForExit();
+                // Environment.Exit(0) runs within half a second of the main app exiting, even while
+                // calls are in flight. IsBackground alone would not end the process, because the
+                // main thread never returns. HasExited is polled because Mono's WaitForExit returns
+                // at once for a process that this one did not start.
+                while (!parent.HasExited) Thread.Sleep(500);
                 Environment.Exit(0);
             });
             monitor.IsBackground = true;
