@@ -105,7 +105,12 @@ namespace MagicSign.EcusBridge
             using (var stream = http.GetRequestStream())
                 serializer.WriteObject(stream, request);
 
-            using (var response = (HttpWebResponse)http.GetResponse())
+            HttpWebResponse answered;
+            // An HTTP error status throws with the response inside; it is closed so that its
+            // keep-alive connection goes back to the pool.
+            try { answered = (HttpWebResponse)http.GetResponse(); }
+            catch (WebException error) { if (error.Response != null) error.Response.Close(); throw; }
+            using (var response = answered)
             using (var stream = response.GetResponseStream())
             {
                 var responseSerializer = new DataContractJsonSerializer(typeof(BridgeResponse));
