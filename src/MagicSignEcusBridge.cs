@@ -14,7 +14,7 @@ namespace MagicSign.EcusBridge
     /// The namespace, type names and member order must match the contract of the client software's
     /// signing service, or its DataContractSerializer will not bind the fields.
     /// </summary>
-    [DataContract(Namespace = "http://schemas.datacontract.org/2004/07/TSD.CKSServiceInterface")]
+    [DataContract(Namespace = ContractNames.DataNamespace)]
     public sealed class KetQuaEcus
     {
         [DataMember(Order = 1)] public string Code { get; set; }
@@ -32,7 +32,7 @@ namespace MagicSign.EcusBridge
         }
     }
 
-    [DataContract(Namespace = "http://schemas.datacontract.org/2004/07/TSD.CKSServiceInterface")]
+    [DataContract(Namespace = ContractNames.DataNamespace)]
     public sealed class DataInvoice
     {
         [DataMember(Order = 1)] public string Id { get; set; }
@@ -40,7 +40,7 @@ namespace MagicSign.EcusBridge
         [DataMember(Order = 3)] public string XmlContent { get; set; }
     }
 
-    [DataContract(Namespace = "http://schemas.datacontract.org/2004/07/TSD.CKSServiceInterface")]
+    [DataContract(Namespace = ContractNames.DataNamespace)]
     public sealed class ClientConnect
     {
         [DataMember(Order = 1)] public string IPClient { get; set; }
