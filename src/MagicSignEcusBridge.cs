@@ -105,12 +105,12 @@ namespace MagicSign.EcusBridge
             using (var stream = http.GetRequestStream())
                 serializer.WriteObject(stream, request);
 
-            HttpWebResponse answered;
+            HttpWebResponse response;
             // An HTTP error status throws with the response inside; it is closed so that its
             // keep-alive connection goes back to the pool.
-            try { answered = (HttpWebResponse)http.GetResponse(); }
+            try { response = (HttpWebResponse)http.GetResponse(); }
             catch (WebException error) { if (error.Response != null) error.Response.Close(); throw; }
-            using (var response = answered)
+            using (response)
             using (var stream = response.GetResponseStream())
             {
                 var responseSerializer = new DataContractJsonSerializer(typeof(BridgeResponse));
